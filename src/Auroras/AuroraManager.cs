@@ -1,0 +1,222 @@
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace StellarEffects.Auroras
+{
+    // Scans configs for STELLAREFFECTS_AURORA nodes, waits for the celestial
+    // bodies and the scaled-space camera to exist, and then attaches a
+    // renderer to that camera.
+    [KSPAddon(KSPAddon.Startup.MainMenu, true)]
+    class AuroraManager : MonoBehaviour
+    {
+        /// <summary>
+        /// Set in Awake, so it is available before Start has read the definitions.
+        /// </summary>
+        public static AuroraManager Instance { get; private set; }
+
+        private const string BundlePath = "GameData/StellarEffects/Shaders/stellareffects.bundle";
+        private const string ShaderName = "Hidden/StellarEffects/Aurora";
+        private const string CameraName = "Camera ScaledSpace";
+
+        private readonly List<AuroraDefinition> auroras = new List<AuroraDefinition>();
+
+        private Shader shader;
+        private Camera scaledCamera;
+
+        public List<AuroraDefinition> Auroras => auroras;
+
+        public bool ShaderReady => shader != null;
+
+        /// <summary>
+        /// Returns the existing definition when the body already has one, so repeated calls for one
+        /// body never add a second entry.
+        /// </summary>
+        public AuroraDefinition Add(string body)
+        {
+            AuroraDefinition existing = auroras.Find(a => a.Body == body);
+            if (existing != null)
+            {
+                return existing;
+            }
+
+            AuroraDefinition aurora = AuroraDefinition.CreateNew(body);
+            auroras.Add(aurora);
+            return aurora;
+        }
+
+        /// <summary>
+        /// An aurora hides nothing, so the renderer has nothing to give back: dropping the
+        /// definition from the shared list is enough.
+        /// </summary>
+        public void Remove(AuroraDefinition aurora)
+        {
+            auroras.Remove(aurora);
+        }
+
+        private void Awake()
+        {
+            Instance = this;
+        }
+
+        private void Start()
+        {
+            // Keeps the manager and its loaded definitions alive across scene changes, since the
+            // add-on starts only once.
+            DontDestroyOnLoad(gameObject);
+
+            foreach (UrlDir.UrlConfig config in GameDatabase.Instance.GetConfigs(AuroraDefinition.NodeName))
+            {
+                // A config with no parent file gets a null url.
+                string url = config.parent != null ? config.parent.fullPath : null;
+                auroras.Add(AuroraDefinition.FromNode(config.config, url));
+            }
+
+            Debug.Log("[StellarEffects] Loaded " + auroras.Count + " aurora definition(s).");
+
+            shader = LoadShader();
+            // Without the shader, disabling stops Update, so no renderer is ever attached.
+            if (shader == null)
+            {
+                enabled = false;
+                return;
+            }
+
+            Debug.Log("[StellarEffects] Aurora shader loaded, supported=" +
+                shader.isSupported);
+        }
+
+        private void Update()
+        {
+            // The body list can be missing or empty; keep polling each frame until it is filled.
+            if (FlightGlobals.fetch == null || FlightGlobals.Bodies == null ||
+                FlightGlobals.Bodies.Count == 0)
+            {
+                return;
+            }
+
+            // Runs every frame, so auroras added later are resolved too. Resolved and missing ones
+            // are skipped.
+            ResolveTargets();
+
+            // Searched by name every frame until found.
+            if (scaledCamera == null)
+            {
+                FindScaledSpaceCamera();
+            }
+
+            if (scaledCamera == null)
+            {
+                return;
+            }
+
+            EnsureRenderer();
+        }
+
+        private void ResolveTargets()
+        {
+            foreach (AuroraDefinition aurora in auroras)
+            {
+                if (aurora.Target != null || aurora.Missing)
+                {
+                    continue;
+                }
+
+                aurora.Target = FlightGlobals.Bodies.Find(
+                    b => b.bodyName == aurora.Body);
+
+                // Marked missing so the lookup and the warning happen once per definition.
+                if (aurora.Target == null)
+                {
+                    Debug.LogWarning("[StellarEffects] No body named '" +
+                        aurora.Body + "', skipping aurora.");
+                    aurora.Missing = true;
+                }
+            }
+        }
+
+        private void FindScaledSpaceCamera()
+        {
+            Camera[] cameras = Camera.allCameras;
+            foreach (Camera camera in cameras)
+            {
+                if (camera.name == CameraName)
+                {
+                    scaledCamera = camera;
+                    return;
+                }
+            }
+        }
+
+        private void EnsureRenderer()
+        {
+            if (scaledCamera.GetComponent<AuroraRenderer>() != null)
+            {
+                return;
+            }
+
+            AuroraRenderer renderer =
+                scaledCamera.gameObject.AddComponent<AuroraRenderer>();
+            renderer.Shader = shader;
+            // The renderer shares this list, so later Add and Remove calls reach it without
+            // reassigning.
+            renderer.Auroras = auroras;
+        }
+
+        private static Shader LoadShader()
+        {
+            // A shader already loaded from any bundle is found here without touching the file.
+            Shader found = Shader.Find(ShaderName);
+            if (found != null)
+            {
+                return found;
+            }
+
+            string path = System.IO.Path.Combine(
+                KSPUtil.ApplicationRootPath, BundlePath);
+
+            if (!System.IO.File.Exists(path))
+            {
+                Debug.LogError("[StellarEffects] Shader bundle not found at " + path);
+                return null;
+            }
+
+            // LoadFromFile returns null when a bundle from the same file is already loaded.
+            AssetBundle bundle = AssetBundle.LoadFromFile(path);
+            if (bundle == null)
+            {
+                // Another effect mod may already hold this bundle.
+                foreach (AssetBundle loaded in AssetBundle.GetAllLoadedAssetBundles())
+                {
+                    foreach (Shader candidate in loaded.LoadAllAssets<Shader>())
+                    {
+                        if (candidate.name == ShaderName)
+                        {
+                            return candidate;
+                        }
+                    }
+                }
+
+                Debug.LogError("[StellarEffects] Could not load " + path);
+                return null;
+            }
+
+            foreach (Shader candidate in bundle.LoadAllAssets<Shader>())
+            {
+                if (candidate.name == ShaderName)
+                {
+                    found = candidate;
+                }
+            }
+
+            // Unload the container, keep the shader object.
+            bundle.Unload(false);
+
+            if (found == null)
+            {
+                Debug.LogError("[StellarEffects] " + ShaderName + " is missing from the bundle.");
+            }
+
+            return found;
+        }
+    }
+}
