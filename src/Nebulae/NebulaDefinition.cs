@@ -107,11 +107,11 @@ namespace StellarEffects.Nebulae
 			node.TryGetValue("edgeBlur", ref n.EdgeBlur);
 			node.TryGetValue("cutoff", ref n.Cutoff);
 			node.TryGetValue("shape", ref n.Shape);
+			// TryGetValue only writes when the key exists. The old name is read first, so a node
+			// that has both keys ends up with the "shapeRatio" value.
+			node.TryGetValue("vertical", ref n.ShapeRatio); // the old name of the polar extent, still accepted
 			node.TryGetValue("shapeRatio", ref n.ShapeRatio);
 			node.TryGetValue("shapeArms", ref n.ShapeArms);
-			// TryGetValue only writes when the key exists. This read comes after "shapeRatio", so
-			// a node that has both keys ends up with the "vertical" value.
-			node.TryGetValue("vertical", ref n.ShapeRatio); // the old name of the polar extent, still accepted
 			node.TryGetValue("irregularity", ref n.Irregularity);
 			node.TryGetValue("variation", ref n.Variation);
 			node.TryGetValue("seed", ref n.Seed);
