@@ -1275,6 +1275,7 @@ namespace StellarEffects.UI
             normal.z = Row("normal z", normal.z, -20f, 20f, -1000f, 1000f);
             star.Normal = normal;
 
+            rowPrefix = "beam.";
             GUILayout.Label("beam");
             star.BeamBrightness = Row("brightness", star.BeamBrightness, 0f, 50f, 0f, 5000f);
             star.BeamLength = Row("length", star.BeamLength, 2f, 5000f, 2f, float.MaxValue, true, true);
@@ -1284,6 +1285,7 @@ namespace StellarEffects.UI
             star.Beaming = Row("beaming", star.Beaming, 0f, 20f, 0f, 100f);
             star.BeamTurbulence = Row("turbulence", star.BeamTurbulence, 0f, 1f);
 
+            rowPrefix = "field.";
             GUILayout.Label("field");
             star.FieldBrightness = Row("brightness", star.FieldBrightness, 0f, 20f, 0f, 1000f);
             star.FieldExtent = Row("extent", star.FieldExtent, 2f, 500f, 2f, float.MaxValue, true, true);
@@ -1293,6 +1295,7 @@ namespace StellarEffects.UI
             // Azimuth is rounded to a whole number from 0 to 128.
             star.FieldAzimuth = Mathf.RoundToInt(Row("azimuth", star.FieldAzimuth, 0f, 128f, 0f, 128f));
             star.FieldColor = ColorRow("color", star.FieldColor);
+            rowPrefix = "";
 
             star.Clamp();
             GUILayout.EndScrollView();
