@@ -74,13 +74,6 @@ namespace UnityEngine
         public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
-
-        public override string ToString()
-        {
-            return "(" + x.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) + ", "
-                + y.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) + ", "
-                + z.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) + ")";
-        }
     }
 
     public struct Vector4
@@ -101,13 +94,6 @@ namespace UnityEngine
         public static Vector4 zero => new Vector4(0f, 0f, 0f, 0f);
 
         public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f);
-
-        public override string ToString()
-        {
-            var c = System.Globalization.CultureInfo.InvariantCulture;
-            return "(" + x.ToString("0.####", c) + ", " + y.ToString("0.####", c) + ", "
-                + z.ToString("0.####", c) + ", " + w.ToString("0.####", c) + ")";
-        }
     }
 
     public struct Quaternion
