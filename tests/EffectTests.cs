@@ -111,6 +111,16 @@ namespace StellarEffects.Tests
                 game.Frame();
                 Assert.Equal(!hides, Harness.BodyShown("Kerbin"));
 
+                // Disabled, the renderer takes its buffer off the camera; enabled again, it draws.
+                MonoBehaviour renderer = Camera.allCameras.SelectMany(c => c.gameObject.GetComponentsInChildren<MonoBehaviour>(true))
+                    .Single(b => b.GetType().Name == shader + "Renderer");
+                renderer.enabled = false;
+                game.Frame();
+                AssertShownAndNotDrawn(game, shader);
+                renderer.enabled = true;
+                game.Frame();
+                Assert.NotEmpty(game.Draws(shader));
+
                 game.Click("Remove");
                 game.Click("Click again to remove");
                 game.Frame();

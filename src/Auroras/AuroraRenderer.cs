@@ -288,6 +288,11 @@ namespace StellarEffects.Auroras
             isAttached = false;
         }
 
+        private void OnDisable()
+        {
+            Detach();
+        }
+
         private void OnDestroy()
         {
             Detach();

@@ -406,7 +406,7 @@ namespace StellarEffects.Blackholes
 
         private void OnDisable()
         {
-            RestoreBodies();
+            Detach();
         }
 
         private void OnDestroy()

@@ -633,7 +633,7 @@ namespace StellarEffects.Comets
 
         private void OnDisable()
         {
-            RestoreBodies();
+            Detach();
         }
 
         private void OnDestroy()

@@ -436,11 +436,12 @@ namespace StellarEffects.Evaporation
         }
 
         /// <summary>
-        /// Hidden bodies come back while the component is disabled.
+        /// The buffer comes off the camera and hidden bodies come back while the component is
+        /// disabled; the next frame after it is enabled attaches the buffer again.
         /// </summary>
         private void OnDisable()
         {
-            RestoreBodies();
+            Detach();
         }
 
         /// <summary>

@@ -639,12 +639,12 @@ namespace StellarEffects.Nebulae
         }
 
         /// <summary>
-        /// This only restores hidden renderers. The command buffer, bakes and low-res targets are
-        /// kept.
+        /// This takes the command buffer off the camera and restores hidden renderers. Bakes and
+        /// low-res targets are kept.
         /// </summary>
         private void OnDisable()
         {
-            RestoreBodies();
+            Detach();
         }
 
         private void OnDestroy()

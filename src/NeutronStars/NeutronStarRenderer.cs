@@ -477,11 +477,11 @@ namespace StellarEffects.NeutronStars
         }
 
         /// <summary>
-        /// The command buffer stays attached; only the hidden bodies come back.
+        /// The command buffer comes off the camera and the hidden bodies come back.
         /// </summary>
         private void OnDisable()
         {
-            RestoreBodies();
+            Detach();
         }
 
         private void OnDestroy()

@@ -440,8 +440,8 @@ namespace StellarEffects.Quasars
 
         private void OnDisable()
         {
-            // Bodies are restored, but the buffer stays on the camera.
-            RestoreBodies();
+            // Bodies are restored and the buffer comes off the camera.
+            Detach();
         }
 
         private void OnDestroy()
