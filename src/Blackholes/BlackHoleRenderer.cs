@@ -14,7 +14,7 @@ namespace StellarEffects.Blackholes
         /// <summary>
         /// At RotationSpeed 1 a full turn takes about 8.4 s.
         /// </summary>
-        private const float SpinRate = 0.75f; // rad/s at Rotational Speed 1
+        private const float SpinRate = 0.75f; // rad/s at RotationSpeed 1
         /// <summary>
         /// A camera closer than this to the center draws nothing for that hole.
         /// </summary>
@@ -155,13 +155,12 @@ namespace StellarEffects.Blackholes
                 // grows. A negative RotationSpeed gives a negative angle.
                 float rotation = spin * (float)(hole.RotationSpeed * SpinRate * time % (Mathf.PI * 2f));
 
-                MaterialPropertyBlock properties;
                 if (propertyBlocks.Count <= visibleCount)
                 {
                     propertyBlocks.Add(new MaterialPropertyBlock());
                 }
 
-                properties = propertyBlocks[visibleCount];
+                MaterialPropertyBlock properties = propertyBlocks[visibleCount];
                 properties.SetVector(RectId, screenRect);
                 properties.SetVector(CenterId, new Vector4(toCenter.x, toCenter.y, toCenter.z, radius));
                 properties.SetVector(NormalId, new Vector4(normal.x, normal.y, normal.z, spin));

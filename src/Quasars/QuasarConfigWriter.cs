@@ -170,10 +170,10 @@ namespace StellarEffects.Quasars
             // selector, as in STELLAREFFECTS_QUASAR[Sun].
             string name = candidate.name;
             int open = name.IndexOf('[');
-            int selector = name.IndexOf(':');
+            int colon = name.IndexOf(':');
             // A '[' after the ':' belongs to a NEEDS clause, not a body selector.
             // "X[Sun]:NEEDS[Y]" gives "Sun", while "X:NEEDS[Sun]" matches nothing.
-            if (open < 0 || (selector >= 0 && open > selector))
+            if (open < 0 || (colon >= 0 && open > colon))
             {
                 return false;
             }

@@ -186,11 +186,11 @@ namespace StellarEffects.Quasars
             {
                 foreach (AssetBundle candidate in AssetBundle.GetAllLoadedAssetBundles())
                 {
-                    foreach (Shader shader in candidate.LoadAllAssets<Shader>())
+                    foreach (Shader asset in candidate.LoadAllAssets<Shader>())
                     {
-                        if (shader.name == ShaderName)
+                        if (asset.name == ShaderName)
                         {
-                            return shader;
+                            return asset;
                         }
                     }
                 }

@@ -143,7 +143,7 @@ namespace StellarEffects.Quasars
                 // of 2, that means more than 1.8.
                 float torusDensity = quasar.TorusDensity > 0.0f && quasar.TorusOuter > quasar.TorusInner * 0.9f ? quasar.TorusDensity : 0.0f;
                 float torusGlow = torusDensity > 0.0f && quasar.TorusGlow > 0.0f ? quasar.TorusGlow : 0.0f;
-                float jetBrightness = quasar.Jets && quasar.JetBrightness > 0.0f && quasar.JetLength > MinDistance && quasar.JetWidth > 0.0f ? quasar.JetBrightness : 0.0f;
+                float jetBrightness = quasar.Jets && quasar.JetBrightness > 0.0f && quasar.JetLength > JetBase && quasar.JetWidth > 0.0f ? quasar.JetBrightness : 0.0f;
 
                 if (core <= 0.0f && glare <= 0.0f && torusDensity <= 0.0f && jetBrightness <= 0.0f)
                 {
@@ -250,8 +250,8 @@ namespace StellarEffects.Quasars
 
             if (jetBrightness > 0.0f)
             {
-                float spread = quasar.JetWidth + quasar.JetSpread * quasar.JetLength;
-                float sweep = (spread * 3.0f + quasar.JetLength * quasar.JetPlumeWidth) * 2.2f;
+                float diameter = quasar.JetWidth + quasar.JetSpread * quasar.JetLength;
+                float sweep = (diameter * 3.0f + quasar.JetLength * quasar.JetPlumeWidth) * 2.2f;
 
                 bound = Mathf.Max(bound, quasar.JetLength * 1.05f + sweep);
             }
