@@ -31,7 +31,7 @@ namespace StellarEffects.Nebulae
             ConfigNode existing = FindNode(root, nebula);
             if (existing == null)
             {
-                existing = root.AddNode("STELLAREFFECTS_NEBULA");
+                existing = root.AddNode(NebulaDefinition.NodeName);
                 nebula.WriteTo(existing);
             }
             else
@@ -108,7 +108,7 @@ namespace StellarEffects.Nebulae
             for (int i = 0; i < root.nodes.Count; i++)
             {
                 ConfigNode node = root.nodes[i];
-                if (BaseName(node.name) != "STELLAREFFECTS_NEBULA") continue;
+                if (BaseName(node.name) != NebulaDefinition.NodeName) continue;
                 if (!MatchesBody(node, body, index)) continue;
                 result.Add(node);
             }

@@ -78,7 +78,7 @@ namespace StellarEffects.Nebulae
 				enabled = false;
 				return;
 			}
-			Debug.Log("[StellarEffects] Nebula shader loaded, supported=" + shader.isSupported.ToString());
+			Debug.Log("[StellarEffects] Nebula shader loaded, supported=" + shader.isSupported);
 		}
 
 		void Update()

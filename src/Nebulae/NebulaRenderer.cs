@@ -255,14 +255,14 @@ namespace StellarEffects.Nebulae
             {
                 Visible visible = visibleList[i];
                 NebulaDefinition nebula = visible.Nebula;
-                float extent = nebula.Size;
+                float size = nebula.Size;
                 float outside = Mathf.Max(visible.ToCenter.magnitude / visible.ScaledRadius - 1f, 0f);
-                float steps = StellarQuality.Steps(nebula.Steps, outside, extent);
+                float steps = StellarQuality.Steps(nebula.Steps, outside, size);
                 Vector3 normal = nebula.Normal.normalized;
-                float swirl = nebula.Spin < 0f ? -1f : 1f;
+                float spin = nebula.Spin < 0f ? -1f : 1f;
                 // RotationSpeed × 0.02 × now is wrapped to 0..2π in double before the float cast.
                 // This keeps the angle small during long sessions. The sign follows Spin.
-                float phase = swirl * (float)(nebula.RotationSpeed * 0.02 * now % (Mathf.PI * 2f));
+                float phase = spin * (float)(nebula.RotationSpeed * 0.02 * now % (Mathf.PI * 2f));
 
                 for (int j = 0; j < 5; j++)
                 {
@@ -293,8 +293,8 @@ namespace StellarEffects.Nebulae
                 MaterialPropertyBlock block = propertyBlocks[i];
                 block.SetVector(RectId, visible.Rect);
                 block.SetVector(CenterId, new Vector4(visible.ToCenter.x, visible.ToCenter.y, visible.ToCenter.z, visible.ScaledRadius));
-                block.SetVector(NormalId, new Vector4(normal.x, normal.y, normal.z, swirl));
-                block.SetVector(RayId, new Vector4(tanX, tanY, extent, 1f));
+                block.SetVector(NormalId, new Vector4(normal.x, normal.y, normal.z, spin));
+                block.SetVector(RayId, new Vector4(tanX, tanY, size, 1f));
                 // The current main body is passed as an occluding sphere (w = scaled radius). When
                 // the nebula surrounds that same body, zero is passed instead.
                 block.SetVector(OccId, nebula.Target == currentBody ? Vector4.zero : occ);
