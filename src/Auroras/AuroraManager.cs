@@ -66,9 +66,9 @@ namespace StellarEffects.Auroras
 
             foreach (UrlDir.UrlConfig config in GameDatabase.Instance.GetConfigs(AuroraDefinition.NodeName))
             {
-                // A config with no parent file gets a null url.
-                string url = config.parent != null ? config.parent.fullPath : null;
-                auroras.Add(AuroraDefinition.FromNode(config.config, url));
+                // A config with no parent file gets a null source path.
+                string sourcePath = config.parent != null ? config.parent.fullPath : null;
+                auroras.Add(AuroraDefinition.FromNode(config.config, sourcePath));
             }
 
             Debug.Log("[StellarEffects] Loaded " + auroras.Count + " aurora definition(s).");

@@ -93,7 +93,7 @@ namespace StellarEffects.Auroras
             float scale = (float)ScaledSpace.InverseScaleFactor;
             double time = Time.unscaledTime;
 
-            int pass = 0;
+            int drawn = 0;
             foreach (AuroraDefinition aurora in Auroras)
             {
                 CelestialBody body = aurora.Target;
@@ -133,12 +133,12 @@ namespace StellarEffects.Auroras
                 Vector3 normal = ((Vector3)(Planetarium.Rotation *
                     (Vector3d)aurora.Normal)).normalized;
 
-                if (propertyBlocks.Count <= pass)
+                if (propertyBlocks.Count <= drawn)
                 {
                     propertyBlocks.Add(new MaterialPropertyBlock());
                 }
 
-                MaterialPropertyBlock properties = propertyBlocks[pass];
+                MaterialPropertyBlock properties = propertyBlocks[drawn];
                 properties.SetVector(RectId, screenRect);
                 properties.SetVector(CenterId,
                     new Vector4(toCenter.x, toCenter.y, toCenter.z, radius));
@@ -170,10 +170,10 @@ namespace StellarEffects.Auroras
                 commandBuffer.DrawProcedural(Matrix4x4.identity, material, 0,
                     MeshTopology.Triangles, 6, 1, properties);
 
-                pass += 1;
+                drawn += 1;
             }
 
-            if (pass > 0)
+            if (drawn > 0)
             {
                 viewCamera.depthTextureMode |= DepthTextureMode.Depth;
             }
@@ -247,14 +247,14 @@ namespace StellarEffects.Auroras
             start = -1f;
             end = 1f;
 
-            float offsetCenter = Mathf.Sqrt(offset * offset + depth * depth);
-            if (offsetCenter <= radius)
+            float distance = Mathf.Sqrt(offset * offset + depth * depth);
+            if (distance <= radius)
             {
                 return true;
             }
 
             float center = Mathf.Atan2(offset, depth);
-            float halfAngle = Mathf.Asin(radius / offsetCenter);
+            float halfAngle = Mathf.Asin(radius / distance);
             float lowest = center - halfAngle;
             float highest = center + halfAngle;
 

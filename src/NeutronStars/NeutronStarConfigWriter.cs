@@ -109,10 +109,10 @@ namespace StellarEffects.NeutronStars
         // is trimmed to the bare node name, without index, qualifier or prefix.
         private static string BaseName(string name)
         {
-            int dependency = name.IndexOfAny(new char[] { ':', '[', ',', ' ' });
+            int cut = name.IndexOfAny(new char[] { ':', '[', ',', ' ' });
 
-            if (dependency >= 0)
-                name = name.Substring(0, dependency);
+            if (cut >= 0)
+                name = name.Substring(0, cut);
 
             return name.Trim().TrimStart('@', '%');
         }

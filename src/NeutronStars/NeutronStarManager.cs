@@ -75,11 +75,11 @@ namespace StellarEffects.NeutronStars
             // add-on starts only once.
             DontDestroyOnLoad(gameObject);
 
-            foreach (UrlDir.UrlConfig config in GameDatabase.Instance.GetConfigs("STELLAREFFECTS_NEUTRONSTAR"))
+            foreach (UrlDir.UrlConfig config in GameDatabase.Instance.GetConfigs(NeutronStarDefinition.NodeName))
             {
-                // A config with no parent file gets a null url.
-                string url = config.parent != null ? config.parent.fullPath : null;
-                stars.Add(NeutronStarDefinition.FromNode(config.config, url));
+                // A config with no parent file gets a null source path.
+                string sourcePath = config.parent != null ? config.parent.fullPath : null;
+                stars.Add(NeutronStarDefinition.FromNode(config.config, sourcePath));
             }
 
             Debug.Log("[StellarEffects] Loaded " + stars.Count + " neutron star definition(s).");

@@ -103,7 +103,7 @@ namespace StellarEffects.NeutronStars
             float scale = (float)ScaledSpace.InverseScaleFactor;
             double time = Time.unscaledTime;
 
-            int pass = 0;
+            int drawn = 0;
             foreach (NeutronStarDefinition star in Stars)
             {
                 CelestialBody body = star.Target;
@@ -138,20 +138,20 @@ namespace StellarEffects.NeutronStars
 
                 // A configured Radius overrides the body's own radius. Either one is scaled down
                 // into scaled-space units.
-                float realRadius = (star.Radius > 0f ? star.Radius : (float)body.Radius) * scale;
+                float scaledRadius = (star.Radius > 0f ? star.Radius : (float)body.Radius) * scale;
                 Vector3 toCenter = body.scaledBody.transform.position - cam.position;
                 float bounds = EffectBounds(star, glare, beamBrightness, fieldBrightness);
                 Vector4 screenRect = Vector4.zero;
-                // Bounds are in star radii, so multiplying by realRadius gives the screen-rect
+                // Bounds are in star radii, so multiplying by scaledRadius gives the screen-rect
                 // test radius in scaled units.
-                bool visible = toCenter.magnitude > MinDistance * realRadius &&
-                    ScreenRect(toCenter, bounds * realRadius, cam, tanX, tanHalfFov, out screenRect);
+                bool visible = toCenter.magnitude > MinDistance * scaledRadius &&
+                    ScreenRect(toCenter, bounds * scaledRadius, cam, tanX, tanHalfFov, out screenRect);
 
                 // The body is hidden only while the effect is drawn over it; off screen or too
                 // close, it shows again.
                 SetHidden(star, visible && star.HideBody);
 
-                LogStatus(star, toCenter, realRadius, visible, time);
+                LogStatus(star, toCenter, scaledRadius, visible, time);
 
                 if (!visible)
                 {
@@ -159,17 +159,16 @@ namespace StellarEffects.NeutronStars
                 }
 
                 // Distance in star radii, with 0 at the surface, drives the step count.
-                float distance = toCenter.magnitude / realRadius;
+                float distance = toCenter.magnitude / scaledRadius;
                 float distanceFactor = Mathf.Max(distance - 1f, 0f);
                 float steps = StellarQuality.Steps(star.Steps, distanceFactor, bounds);
 
                 Vector3 normal = ((Vector3)(Planetarium.Rotation *
                     (Vector3d)star.Normal)).normalized;
 
-                Vector3 axis = normal;
                 // Any vector not parallel to the axis works for the cross product. Up is swapped
                 // for right when the axis is within about 8 degrees of up.
-                Vector3 other = Vector3.Cross(axis, Mathf.Abs(axis.y) < 0.99f ?
+                Vector3 other = Vector3.Cross(normal, Mathf.Abs(normal.y) < 0.99f ?
                     Vector3.up : Vector3.right).normalized;
                 Vector3 third = Vector3.Cross(normal, other);
                 float sign = star.Spin < 0f ? -1f : 1f;
@@ -181,18 +180,18 @@ namespace StellarEffects.NeutronStars
                 Vector3 tilted = other * Mathf.Cos(phase) + third * Mathf.Sin(phase);
                 // The magnetic axis sits Tilt degrees off the spin axis and sweeps around it with
                 // the phase. magnetU is the perpendicular direction that turns with it.
-                Vector3 field = axis * Mathf.Cos(tilt) + tilted * Mathf.Sin(tilt);
+                Vector3 magnetAxis = normal * Mathf.Cos(tilt) + tilted * Mathf.Sin(tilt);
                 Vector3 magnetU = -other * Mathf.Sin(phase) + third * Mathf.Cos(phase);
 
-                if (propertyBlocks.Count <= pass)
+                if (propertyBlocks.Count <= drawn)
                 {
                     propertyBlocks.Add(new MaterialPropertyBlock());
                 }
 
-                MaterialPropertyBlock properties = propertyBlocks[pass];
+                MaterialPropertyBlock properties = propertyBlocks[drawn];
                 properties.SetVector(RectId, screenRect);
                 properties.SetVector(CenterId,
-                    new Vector4(toCenter.x, toCenter.y, toCenter.z, realRadius));
+                    new Vector4(toCenter.x, toCenter.y, toCenter.z, scaledRadius));
                 properties.SetVector(RayId, new Vector4(tanX, tanHalfFov, bounds, 1f));
                 properties.SetVector(RightId, cam.right);
                 properties.SetVector(UpId, cam.up);
@@ -203,7 +202,7 @@ namespace StellarEffects.NeutronStars
                     new Vector4(star.CoreColor.x, star.CoreColor.y, star.CoreColor.z,
                         StellarQuality.NoiseDetail));
                 properties.SetVector(MagnetId,
-                    new Vector4(field.x, field.y, field.z, steps));
+                    new Vector4(magnetAxis.x, magnetAxis.y, magnetAxis.z, steps));
                 properties.SetVector(MagnetUId,
                     new Vector4(magnetU.x, magnetU.y, magnetU.z,
                         (float)(time % 65536.0)));
@@ -216,9 +215,9 @@ namespace StellarEffects.NeutronStars
                     new Vector4(star.BeamColor.x, star.BeamColor.y, star.BeamColor.z, 0f));
                 properties.SetVector(FieldId,
                     new Vector4(fieldBrightness, star.FieldExtent,
-                        (float)star.FieldShells, star.FieldWidth));
+                        star.FieldShells, star.FieldWidth));
                 properties.SetVector(FieldBId,
-                    new Vector4((float)star.FieldAzimuth, 0f, 0f, 0f));
+                    new Vector4(star.FieldAzimuth, 0f, 0f, 0f));
                 properties.SetVector(FieldColorId,
                     new Vector4(star.FieldColor.x, star.FieldColor.y,
                         star.FieldColor.z, 0f));
@@ -228,10 +227,10 @@ namespace StellarEffects.NeutronStars
                 commandBuffer.DrawProcedural(Matrix4x4.identity, material, 0,
                     MeshTopology.Triangles, 6, 1, properties);
 
-                pass += 1;
+                drawn += 1;
             }
 
-            if (pass > 0)
+            if (drawn > 0)
             {
                 viewCamera.depthTextureMode |= DepthTextureMode.Depth;
             }
@@ -401,14 +400,14 @@ namespace StellarEffects.NeutronStars
             start = -1f;
             end = 1f;
 
-            float offsetCenter = Mathf.Sqrt(offset * offset + depth * depth);
-            if (offsetCenter <= radius)
+            float distance = Mathf.Sqrt(offset * offset + depth * depth);
+            if (distance <= radius)
             {
                 return true;
             }
 
             float center = Mathf.Atan2(offset, depth);
-            float halfAngle = Mathf.Asin(radius / offsetCenter);
+            float halfAngle = Mathf.Asin(radius / distance);
             float lowest = center - halfAngle;
             float highest = center + halfAngle;
 
