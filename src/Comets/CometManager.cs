@@ -65,7 +65,7 @@ namespace StellarEffects.Comets
         {
             DontDestroyOnLoad(gameObject);
 
-            foreach (UrlDir.UrlConfig config in GameDatabase.Instance.GetConfigs("STELLAREFFECTS_COMET"))
+            foreach (UrlDir.UrlConfig config in GameDatabase.Instance.GetConfigs(CometDefinition.NodeName))
                 comets.Add(CometDefinition.FromNode(config.config, config.parent != null ? config.parent.fullPath : null));
 
             Debug.Log("[StellarEffects] Loaded " + comets.Count + " comet definition(s).");
@@ -548,23 +548,23 @@ namespace StellarEffects.Comets
             float depth = Vector3.Dot(toCenter, view.forward);
 
             if (!AxisRange(Vector3.Dot(toCenter, view.right), depth, radius, tanX,
-                out float minCos, out float maxCos))
+                out float left, out float right))
             {
                 return false;
             }
 
             if (!AxisRange(Vector3.Dot(toCenter, view.up), depth, radius, tanY,
-                out float minSin, out float maxSin))
+                out float bottom, out float top))
             {
                 return false;
             }
 
             // A 0.02 margin in view units, clamped to the -1 to 1 screen range.
             screenRect = new Vector4(
-                Mathf.Max(-1f, minCos - 0.02f),
-                Mathf.Max(-1f, minSin - 0.02f),
-                Mathf.Min(1f, maxCos + 0.02f),
-                Mathf.Min(1f, maxSin + 0.02f));
+                Mathf.Max(-1f, left - 0.02f),
+                Mathf.Max(-1f, bottom - 0.02f),
+                Mathf.Min(1f, right + 0.02f),
+                Mathf.Min(1f, top + 0.02f));
             return true;
         }
 

@@ -147,12 +147,12 @@ namespace StellarEffects.Evaporation
                 // perpendicular to both. Angles are in degrees.
                 if (planet.TailYaw != 0 || planet.TailPitch != 0)
                 {
-                    Vector3 axis = Vector3.Cross(sunDirection, heading);
-                    if (axis.sqrMagnitude < 1e-10f) axis = Vector3.up;
-                    axis.Normalize();
-                    heading = Quaternion.AngleAxis(planet.TailYaw, axis) * heading;
-                    var yawAxis = Vector3.Cross(axis, heading);
-                    heading = (Quaternion.AngleAxis(planet.TailPitch, yawAxis) *
+                    Vector3 yawAxis = Vector3.Cross(sunDirection, heading);
+                    if (yawAxis.sqrMagnitude < 1e-10f) yawAxis = Vector3.up;
+                    yawAxis.Normalize();
+                    heading = Quaternion.AngleAxis(planet.TailYaw, yawAxis) * heading;
+                    var pitchAxis = Vector3.Cross(yawAxis, heading);
+                    heading = (Quaternion.AngleAxis(planet.TailPitch, pitchAxis) *
                         heading).normalized;
                 }
 
@@ -243,15 +243,15 @@ namespace StellarEffects.Evaporation
         private static float EffectBounds(EvaporationDefinition planet,
             float tailBrightness, float curvature)
         {
-            float coma = planet.ComaSize * 4f;
+            float bounds = planet.ComaSize * 4f;
             if (tailBrightness > 0)
             {
                 float tail = planet.TailLength + planet.TailWidth +
                     planet.TailSpread * planet.TailLength +
                     curvature * planet.TailLength * planet.TailLength;
-                coma = Mathf.Max(coma, tail);
+                bounds = Mathf.Max(bounds, tail);
             }
-            return Mathf.Max(coma, 4f);
+            return Mathf.Max(bounds, 4f);
         }
 
         private void LogStatus(EvaporationDefinition planet, Vector3 toCenter,
