@@ -206,8 +206,8 @@ namespace StellarEffects.UI
             selected = holes.Count == 0 ? -1 : Mathf.Clamp(selected, 0, holes.Count - 1);
 
             GUILayout.BeginHorizontal();
-            DrawList(holes);
-            DrawEditor(holes);
+            DrawBlackHoleList(holes);
+            DrawBlackHoleEditor(holes);
             GUILayout.EndHorizontal();
 
             GUILayout.BeginHorizontal();
@@ -215,12 +215,12 @@ namespace StellarEffects.UI
             // is empty.
             GUI.enabled = selected >= 0;
             if (GUILayout.Button("Save"))
-                Save(holes[selected]);
+                SaveBlackHole(holes[selected]);
             if (GUILayout.Button("Reset Config"))
-                Reset(holes[selected]);
+                ResetBlackHole(holes[selected]);
             // The label follows confirmRemove, so the armed button reads "Click again to remove".
             if (GUILayout.Button(confirmRemove ? "Click again to remove" : "Remove"))
-                Remove(holes[selected]);
+                RemoveBlackHole(holes[selected]);
             GUI.enabled = true;
             GUILayout.EndHorizontal();
 
@@ -340,7 +340,7 @@ namespace StellarEffects.UI
             GUILayout.Label(status);
         }
 
-        private void DrawList(List<BlackHoleDefinition> holes)
+        private void DrawBlackHoleList(List<BlackHoleDefinition> holes)
         {
             GUILayout.BeginVertical(GUILayout.Width(ListWidth));
             listScroll = GUILayout.BeginScrollView(listScroll, GUILayout.Height(320f));
@@ -355,7 +355,7 @@ namespace StellarEffects.UI
             // One text field is shared by all tabs. SetMode and a successful add empty it.
             newBody = GUILayout.TextField(newBody);
             if (GUILayout.Button("Add"))
-                AddBody();
+                AddBlackHole();
             GUILayout.EndVertical();
         }
 
@@ -416,7 +416,7 @@ namespace StellarEffects.UI
             GUILayout.EndVertical();
         }
 
-        private void DrawEditor(List<BlackHoleDefinition> holes)
+        private void DrawBlackHoleEditor(List<BlackHoleDefinition> holes)
         {
             // Every return path must reach EndScrollView, or IMGUI's Begin and End calls fall out
             // of balance.
@@ -786,7 +786,7 @@ namespace StellarEffects.UI
             status = "Added " + name + ". Save to keep it.";
         }
 
-        private void AddBody()
+        private void AddBlackHole()
         {
             BlackHoleManager manager = BlackHoleManager.Instance;
             string name = newBody.Trim();
@@ -816,7 +816,7 @@ namespace StellarEffects.UI
             string name = newBody.Trim();
             if (manager == null || name.Length == 0)
                 return;
-            if (manager.Quasars.Exists(h => h.Body == name))
+            if (manager.Quasars.Exists(q => q.Body == name))
             {
                 status = name + " already has a quasar.";
                 return;
@@ -882,7 +882,7 @@ namespace StellarEffects.UI
             }
         }
 
-        private void Remove(BlackHoleDefinition hole)
+        private void RemoveBlackHole(BlackHoleDefinition hole)
         {
             if (!confirmRemove)
             {
@@ -972,7 +972,7 @@ namespace StellarEffects.UI
             }
         }
 
-        private void Save(BlackHoleDefinition hole)
+        private void SaveBlackHole(BlackHoleDefinition hole)
         {
             confirmRemove = false;
             try
@@ -1027,7 +1027,7 @@ namespace StellarEffects.UI
             status = "Reset " + comet.Body + " to its saved config.";
         }
 
-        private void Reset(BlackHoleDefinition hole)
+        private void ResetBlackHole(BlackHoleDefinition hole)
         {
             confirmRemove = false;
             hole.Revert();
@@ -1140,9 +1140,8 @@ namespace StellarEffects.UI
         {
             GUILayout.BeginHorizontal();
             GUILayout.Label(label, GUILayout.Width(LabelWidth));
-            // 304 is SliderWidth 220 plus BoxWidth 84, so the swatch spans the same columns as the
-            // rows under it.
-            Rect swatch = GUILayoutUtility.GetRect(304f, 18f);
+            // SliderWidth plus BoxWidth, so the swatch spans the same columns as the rows under it.
+            Rect swatch = GUILayoutUtility.GetRect(SliderWidth + BoxWidth, 18f);
             Color previous = GUI.color;
             // The swatch is the white texture tinted by GUI.color. Alpha is forced to 1 so the
             // preview is opaque.
